@@ -1,0 +1,12 @@
+using System.Text.Json.Serialization;
+
+namespace CynoNix.Core.Models;
+
+public sealed class DedicatedServerList
+{
+    /// <summary>
+    /// Starts empty, so a file without a "servers" key gives no servers rather than null.
+    /// </summary>
+    [JsonPropertyName("servers")]
+    public List<DedicatedServer> Servers { get; set; } = [];
+}
