@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using CynoNix.Cloak.Core.Logging;
 using CynoNix.Cloak.Core.Models;
 using CynoNix.Cloak.Core.Security;
+using CynoNix.Core.Models;
 
 namespace CynoNix.Cloak.Core.Services;
 
@@ -74,7 +75,15 @@ public sealed class AuthenticationService
             VpnCredentials = new VpnCredentials(token.VpnUsername ?? email, token.VpnPassword!);
         }
 
-        return await ValidateAccountAsync(ct).ConfigureAwait(false);
+        var result = await ValidateAccountAsync(ct).ConfigureAwait(false);
+        // Saved under the targets that TryRestoreSessionAsync and RestoreOffline read back.
+        if (remember && result.IsSuccess)
+        {
+            CredentialStore.Save("CynoNix_Cloak_PortalToken", email.Trim(), token.AccessToken);
+            CredentialStore.Save("CynoNix_Cloak_LoginCredentials", email.Trim(), password);
+            CredentialStore.Save("CynoNix_Cloak_UserCredentials", VpnCredentials!.Username, VpnCredentials.Password);
+        }
+        return result;
     }
 
     private async Task<LoginResult> ValidateAccountAsync(CancellationToken ct)

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using CynoNix.Cloak.Core.Logging;
 using CynoNix.Cloak.Core.Models;
+using CynoNix.Core.Models;
 
 namespace CynoNix.Cloak.Core.Services;
 
@@ -85,7 +86,7 @@ public sealed class CloakEligibilityProvider
     }
 
     /// <summary>For user Import / no portal metadata: use the warmed allowlist (or assume yes).</summary>
-    public bool IsProbablyEligible(ServerModel server)
+    public bool IsProbablyEligible(ServerInfo server)
     {
         // The allowlist is loaded lazily; once loaded, the file is not read again.
         if (!_allowlistLoaded) LoadAllowlist();

@@ -2,6 +2,7 @@ using System.Text.Json;
 using CynoNix.Cloak.Core.Logging;
 using CynoNix.Cloak.Core.Models;
 using CynoNix.Cloak.Core.Security;
+using CynoNix.Core.Models;
 
 namespace CynoNix.Cloak.Core.Services;
 

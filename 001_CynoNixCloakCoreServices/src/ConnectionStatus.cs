@@ -1,4 +1,5 @@
 using CynoNix.Cloak.Core.Models;
+using CynoNix.Core.Models;
 
 namespace CynoNix.Cloak.Core.Services;
 
@@ -14,7 +15,7 @@ public sealed class ConnectionStatus
     /// String fields default to empty rather than null, so readers need no null checks.
     /// </summary>
     public string Message { get; init; } = "";
-    public ServerModel? Server { get; init; }
+    public ServerInfo? Server { get; init; }
     public string ServerIp { get; init; } = "";
     public string TunnelIp { get; init; } = "";
     public string PublicIp { get; init; } = "";

@@ -10,3 +10,15 @@ public sealed record LoginResult(
     /// </summary>
     public bool IsSuccess => Outcome == LoginOutcome.Success;
 }
+
+public enum LoginOutcome
+{
+    Success,
+    InvalidCredentials,
+    TwoFactorRequired,
+    Throttled,
+    NetworkError,
+    ServerError,
+    SubscriptionInactive,
+    NotASubscriber
+}

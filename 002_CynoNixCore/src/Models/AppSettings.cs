@@ -78,4 +78,16 @@ public sealed class AppSettings
 
     [JsonPropertyName("cloakStrictCertCheck")]
     public bool CloakStrictCertCheck { get; set; } = true;
+
+    [JsonPropertyName("cloakServerName")]
+    public string CloakServerName { get; set; } = "www.bing.com";
+
+    [JsonPropertyName("cloakNumConn")]
+    public int CloakNumConn { get; set; } = 4;
+
+    [JsonPropertyName("cloakBrowserSig")]
+    public string CloakBrowserSig { get; set; } = "chrome";
+
+    [JsonPropertyName("cloakPort")]
+    public int CloakPort { get; set; } = 4443;
 }

@@ -10,3 +10,9 @@ public sealed class DedicatedServerList
     [JsonPropertyName("servers")]
     public List<DedicatedServer> Servers { get; set; } = [];
 }
+
+public sealed class DedicatedServer
+{
+    [JsonPropertyName("hostname")]
+    public string Hostname { get; set; } = string.Empty;
+}

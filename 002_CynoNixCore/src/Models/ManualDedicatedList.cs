@@ -13,3 +13,9 @@ public sealed class ManualDedicatedList
     [JsonPropertyName("entries")]
     public List<ManualDedicatedServer> Entries { get; set; } = [];
 }
+
+public sealed class ManualDedicatedServer
+{
+    [JsonPropertyName("address")]
+    public string Address { get; set; } = string.Empty;
+}

@@ -66,3 +66,117 @@ public sealed class PortalDedicatedIp
     [JsonPropertyName("assigned_at")]
     public string? AssignedAt { get; set; }
 }
+
+public sealed class PortalPlanInfo
+{
+    [JsonPropertyName("name")]
+    public string? Name { get; set; }
+
+    [JsonPropertyName("slug")]
+    public string? Slug { get; set; }
+}
+
+public sealed class TokenResponse
+{
+    [JsonPropertyName("access_token")]
+    public string AccessToken { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Older auth responses still embed the VPN credentials; newer ones leave both out.
+    /// </summary>
+    [JsonPropertyName("vpn_username")]
+    public string? VpnUsername { get; set; }
+
+    [JsonPropertyName("vpn_password")]
+    public string? VpnPassword { get; set; }
+}
+
+public sealed class PortalMeResponse
+{
+    [JsonPropertyName("user")]
+    public PortalUser? User { get; set; }
+
+    [JsonPropertyName("plan")]
+    public PortalPlanInfo? Plan { get; set; }
+
+    [JsonPropertyName("account")]
+    public PortalAccount? Account { get; set; }
+}
+
+public sealed class PortalUser
+{
+    [JsonPropertyName("email")]
+    public string? Email { get; set; }
+
+    [JsonPropertyName("last_name")]
+    public string? LastName { get; set; }
+}
+
+public sealed class PortalAccount
+{
+    [JsonPropertyName("username")]
+    public string? Username { get; set; }
+
+    [JsonPropertyName("status")]
+    public string? Status { get; set; }
+}
+
+public sealed class PortalSubscriptionResponse
+{
+    [JsonPropertyName("subscription")]
+    public PortalSubscriptionInfo? Subscription { get; set; }
+
+    [JsonPropertyName("vpn")]
+    public PortalVpnStatus? Vpn { get; set; }
+}
+
+public sealed class PortalVpnStatus
+{
+    [JsonPropertyName("status")]
+    public string? Status { get; set; }
+
+    [JsonPropertyName("override")]
+    public bool? Override { get; set; }
+
+    [JsonPropertyName("support_tier")]
+    public string? SupportTier { get; set; }
+}
+
+/// <summary>
+/// When there are no credentials the portal still answers, with error_code and message saying why.
+/// </summary>
+public sealed class PortalVpnCredentialsResponse
+{
+    [JsonPropertyName("credentials")]
+    public PortalVpnCredentials? Credentials { get; set; }
+
+    [JsonPropertyName("error_code")]
+    public string? ErrorCode { get; set; }
+
+    [JsonPropertyName("message")]
+    public string? Message { get; set; }
+
+    [JsonIgnore]
+    public bool HasCredentials => Credentials is not null;
+}
+
+public sealed class PortalVpnCredentials
+{
+    [JsonPropertyName("username")]
+    public string Username { get; set; } = string.Empty;
+
+    [JsonPropertyName("password")]
+    public string Password { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// The body of every failed portal call.
+/// </summary>
+public sealed class PortalErrorResponse
+{
+    [JsonPropertyName("error_code")]
+    public string? ErrorCode { get; set; }
+
+    [JsonPropertyName("message")]
+    public string? Message { get; set; }
+}

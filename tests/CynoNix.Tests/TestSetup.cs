@@ -1,0 +1,16 @@
+using System.Runtime.CompilerServices;
+
+// The tests share one data folder, credential store and port allocator, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CynoNix.Tests;
+
+internal static class TestSetup
+{
+    /// <summary>Keeps the tests' saved entries, logs and configs out of the user's own data folder.</summary>
+#pragma warning disable CA2255
+    [ModuleInitializer]
+#pragma warning restore CA2255
+    internal static void UseOwnDataFolder() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("cynonix-tests-").FullName);
+}
