@@ -11,6 +11,10 @@ internal static class TestSetup
 #pragma warning disable CA2255
     [ModuleInitializer]
 #pragma warning restore CA2255
-    internal static void UseOwnDataFolder() =>
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("cynonix-tests-").FullName);
+    internal static void UseOwnDataFolder()
+    {
+        var folder = Directory.CreateTempSubdirectory("cynonix-tests-").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(folder, recursive: true);
+    }
 }
