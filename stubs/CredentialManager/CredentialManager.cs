@@ -8,9 +8,7 @@ namespace Meziantou.Framework.Win32;
 
 public enum CredentialPersistence
 {
-    Session = 1,
-    LocalMachine,
-    Enterprise
+    LocalMachine = 2
 }
 
 public sealed record Credential(string ApplicationName, string UserName, string Password);
@@ -47,12 +45,11 @@ public static class CredentialManager
     }
 
     /// <summary>As on Windows, a filter ending in '*' matches every name that starts with the rest.</summary>
-    public static IReadOnlyList<Credential> EnumerateCredentials(string? filter)
+    public static IReadOnlyList<Credential> EnumerateCredentials(string filter)
     {
         lock (Gate)
         {
             var all = Load().Values;
-            if (filter is null) return all.ToList();
             return filter.EndsWith('*')
                 ? all.Where(c => c.ApplicationName.StartsWith(filter[..^1], StringComparison.OrdinalIgnoreCase)).ToList()
                 : all.Where(c => c.ApplicationName.Equals(filter, StringComparison.OrdinalIgnoreCase)).ToList();
