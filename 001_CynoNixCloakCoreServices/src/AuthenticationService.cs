@@ -67,15 +67,20 @@ public sealed class AuthenticationService
         // ValidateAccountAsync is made with it.
         _portal.SetToken(token.AccessToken);
 
+        // A failed validation puts back what was there before this sign-in.
+        var previousCredentials = VpnCredentials;
+
         // Back-compat for auth responses that still embed the password.
         if (!string.IsNullOrWhiteSpace(token.VpnPassword))
         {
             // If the portal omits the VPN username, the login email stands in for it. These
-            // credentials are kept only when the later credentials call returns none.
+            // credentials are kept only when the later credentials call returns none and
+            // validation succeeds.
             VpnCredentials = new VpnCredentials(token.VpnUsername ?? email, token.VpnPassword!);
         }
 
         var result = await ValidateAccountAsync(ct).ConfigureAwait(false);
+        if (!result.IsSuccess) VpnCredentials = previousCredentials;
         // Saved under the targets that TryRestoreSessionAsync and RestoreOffline read back.
         if (remember && result.IsSuccess)
         {
@@ -144,7 +149,8 @@ public sealed class AuthenticationService
         {
             _log.Warn($"Post-login validation failed: {ex.Message}");
             // A 403 on any of the three calls is read as "no VPN subscription" rather than a
-            // server fault.
+            // server fault; no answer at all is a network error.
+            if (ex.IsNetworkError) return new(LoginOutcome.NetworkError, ex.Message);
             if (ex.StatusCode == 403)
             {
                 return new(LoginOutcome.NotASubscriber,
@@ -287,6 +293,9 @@ public sealed class AuthenticationService
                     return result;
                 }
 
+                // An unreachable portal goes offline, as in the catch below.
+                if (result.Outcome == LoginOutcome.NetworkError) return RestoreOffline();
+
                 // The portal answered definitively - a fresh login would get the same answer.
                 if (result.Outcome == LoginOutcome.SubscriptionInactive ||
                     result.Outcome == LoginOutcome.NotASubscriber)
@@ -359,10 +368,13 @@ public sealed class AuthenticationService
 
     public async Task SignOutAsync(CancellationToken ct = default)
     {
-        // Revocation is awaited before local state is cleared, so if it throws, the user stays
-        // signed in and the stored credentials are kept.
+        // Revocation is awaited before local state is cleared; if the portal can't be reached or
+        // rejects it, the user is still signed out here.
         if (_portal.HasToken && !IsDirectCredentialsMode)
-            await _portal.RevokeAsync(ct).ConfigureAwait(false);
+        {
+            try { await _portal.RevokeAsync(ct).ConfigureAwait(false); }
+            catch (PortalException ex) { _log.Warn($"Token revocation failed: {ex.Message}"); }
+        }
 
         _portal.SetToken(null);
         // Every saved entry is wiped, including the Cloak identity if CredentialStore holds it

@@ -32,6 +32,8 @@ public sealed class CloakEligibilityProvider
     /// </summary>
     private HashSet<string> _allowlist = new(StringComparer.OrdinalIgnoreCase);
     private bool _allowlistLoaded;
+    /// <summary>True once an allowlist has been read from cloak-servers.json or saved.</summary>
+    private bool _allowlistSaved;
 
     /// <summary>Port the VPN process listens on for Cloak.</summary>
     public int CloakPort { get; set; } = 4443;
@@ -56,6 +58,7 @@ public sealed class CloakEligibilityProvider
             // The file is a JSON array of hostnames; a literal null gives an empty list.
             var entries = JsonSerializer.Deserialize<List<string>>(File.ReadAllText(AppPaths.CloakServersFile)) ?? [];
             _allowlist = new HashSet<string>(entries, StringComparer.OrdinalIgnoreCase);
+            _allowlistSaved = true;
             _log.Info($"Loaded Cloak allowlist: {_allowlist.Count} server(s).");
         }
         catch (Exception ex)
@@ -75,6 +78,7 @@ public sealed class CloakEligibilityProvider
             // The in-memory set changes even if the write below fails, so the session and the file
             // can disagree until the next save.
             _allowlist = new HashSet<string>(hostnames, StringComparer.OrdinalIgnoreCase);
+            _allowlistSaved = true;
             AppPaths.EnsureCreated();
             File.WriteAllText(AppPaths.CloakServersFile,
                 JsonSerializer.Serialize(_allowlist.OrderBy(h => h).ToList(), new JsonSerializerOptions { WriteIndented = true }));
@@ -94,8 +98,9 @@ public sealed class CloakEligibilityProvider
         // Portal answer wins if it was ever populated.
         if (server.Cloak.HasValue) return server.Cloak.Value;
 
-        // No allowlist saved yet => treat as eligible and let probe decide.
-        return _allowlist.Count == 0 || _allowlist.Contains(server.Hostname);
+        // No allowlist saved yet => treat as eligible and let probe decide. A saved empty one means
+        // no server does Cloak.
+        return !_allowlistSaved || _allowlist.Contains(server.Hostname);
     }
 
     /// <summary>
@@ -123,12 +128,12 @@ public sealed class CloakEligibilityProvider
         }
         catch
         {
-            // Timeouts, refusals, DNS failures and caller cancellation all count as closed and are
-            // cached as closed.
+            // Timeouts, refusals, DNS failures and caller cancellation all count as closed; all but
+            // the caller's cancellation are cached as closed.
             open = false;
         }
 
-        _probeCache[hostname] = open;
+        if (!ct.IsCancellationRequested) _probeCache[hostname] = open;
         _log.Debug($"Probe {hostname}:{CloakPort} -> {(open ? "open" : "closed")}");
         return open;
     }

@@ -115,8 +115,12 @@ public sealed class CloakProcessManager : IDisposable
             return Fail("Couldn't start the transport: " + ex.Message);
         }
 
-        // Wait for ck-client to actually be accepting before we let OpenVPN dial it.
-        if (!await WaitForListenerAsync(TimeSpan.FromSeconds(15), ct).ConfigureAwait(false))
+        // Wait for ck-client to actually be accepting before we let OpenVPN dial it. A cancelled
+        // wait stops what was just started before the cancellation is passed on.
+        bool ready;
+        try { ready = await WaitForListenerAsync(TimeSpan.FromSeconds(15), ct).ConfigureAwait(false); }
+        catch (OperationCanceledException) { await StopAsync().ConfigureAwait(false); throw; }
+        if (!ready)
         {
             // HasExited is read before StopAsync, because StopAsync disposes the process and
             // clears _process.
@@ -136,8 +140,7 @@ public sealed class CloakProcessManager : IDisposable
         var deadline = DateTime.UtcNow + timeout;
         while (DateTime.UtcNow < deadline)
         {
-            // Cancellation throws out of StartAsync without stopping the process that was just
-            // started.
+            // Cancellation throws; StartAsync stops the process that was just started.
             ct.ThrowIfCancellationRequested();
 
             if (_process is { HasExited: true })

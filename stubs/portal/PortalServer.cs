@@ -1,7 +1,8 @@
 // Stand-in for the CynoNix portal, a sign-in and billing service that can't be had here. It serves
 // the calls that PortalApiClient makes, on a loopback address, for the accounts in accounts.json.
 // Billing is not served: every account answers with no active subscription and no active VPN
-// status until a test's own in-process call to SetSubscription says otherwise.
+// status until a test's own in-process call to SetSubscription says otherwise. An account with an
+// embedded_vpn_password gets it back in the sign-in answer, as older portals sent it.
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -127,7 +128,7 @@ public sealed class PortalServer : IDisposable
 
         var token = Convert.ToHexString(Guid.NewGuid().ToByteArray()).ToLowerInvariant();
         _tokens[token] = (string)account["email"]!;
-        return (200, new { access_token = token });
+        return (200, new { access_token = token, vpn_password = (string?)account["embedded_vpn_password"] });
     }
 
     private static (int, object) Error(int status, string code, string message) =>

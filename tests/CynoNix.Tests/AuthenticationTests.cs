@@ -62,6 +62,7 @@ public class AuthenticationTests : IDisposable
         Assert.Equal((LoginOutcome.TwoFactorRequired, "Two-factor authentication required."), (missing.Outcome, missing.Message));
         Assert.Equal((LoginOutcome.TwoFactorRequired, "Invalid 2FA code."), (wrong.Outcome, wrong.Message));
         Assert.Equal(LoginOutcome.SubscriptionInactive, right.Outcome);
+        Assert.False(auth.IsSignedIn);
     }
 
     [Fact]
@@ -165,6 +166,9 @@ public class AuthenticationTests : IDisposable
         Assert.Equal((LoginOutcome.Success, "Signed in offline."), (result.Outcome, result.Message));
         Assert.Equal((Alice, "Offline"), (auth.Account!.Email, auth.Account.PlanName));
         Assert.Equal(new VpnCredentials("vpn_alice", "vpn-alice-secret"), auth.VpnCredentials);
+
+        CredentialStore.Save("CynoNix_Cloak_LoginCredentials", Alice, "");
+        Assert.Equal("Signed in offline.", (await NewAuth().TryRestoreSessionAsync(directMode: false)).Message);
     }
 
     [Fact]
@@ -186,5 +190,11 @@ public class AuthenticationTests : IDisposable
         client.SetToken(token);
         var rejected = await Assert.ThrowsAsync<PortalException>(() => client.GetMeAsync(default));
         Assert.Equal(401, rejected.StatusCode);
+
+        auth = await SignInAliceAsync();
+        _portal.Dispose();
+        await auth.SignOutAsync();
+        Assert.False(auth.IsSignedIn);
+        Assert.Null(CredentialStore.Read("CynoNix_Cloak_PortalToken"));
     }
 }

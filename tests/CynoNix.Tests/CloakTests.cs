@@ -70,6 +70,11 @@ public class CloakTransportTests : IDisposable
         Assert.False(File.Exists(AppPaths.CloakConfigFile));
         Assert.Equal(0, _cloak.LocalPort);
         Assert.False(await PortAllocator.IsAcceptingAsync(result.LocalPort, 500, CancellationToken.None));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _cloak.StartAsync(Config(), "127.0.0.1", new CancellationToken(true)));
+        Assert.False(_cloak.IsRunning);
+        Assert.False(File.Exists(AppPaths.CloakConfigFile));
+        Assert.Equal(0, _cloak.LocalPort);
     }
 
     [Fact]
