@@ -76,7 +76,7 @@ public sealed class AuthenticationService
             // If the portal omits the VPN username, the login email stands in for it. These
             // credentials are kept only when the later credentials call returns none and
             // validation succeeds.
-            VpnCredentials = new VpnCredentials(token.VpnUsername ?? email, token.VpnPassword!);
+            VpnCredentials = new VpnCredentials(token.VpnUsername ?? email, token.VpnPassword);
         }
 
         var result = await ValidateAccountAsync(ct).ConfigureAwait(false);
@@ -352,15 +352,16 @@ public sealed class AuthenticationService
 
         VpnCredentials = new VpnCredentials(raw.Value.UserName, raw.Value.Password);
 
-        var account = new AccountSnapshot();
-        var email   = CredentialStore.Read("CynoNix_Cloak_PortalToken");
+        var tokenEntry = CredentialStore.Read("CynoNix_Cloak_PortalToken");
         // The token entry's UserName is preferred for the displayed email; the VPN username is
         // used when that entry is absent.
-        account.Email             = email?.UserName ?? raw.Value.UserName;
-        account.PlanName          = "Offline";
-        account.SubscriptionStatus = "unverified";
-        account.IsActive          = true;
-        Account = account;
+        Account = new AccountSnapshot
+        {
+            Email              = tokenEntry?.UserName ?? raw.Value.UserName,
+            PlanName           = "Offline",
+            SubscriptionStatus = "unverified",
+            IsActive           = true
+        };
 
         _log.Warn("Portal unreachable - continuing with saved VPN credentials.");
         return new(LoginOutcome.Success, "Signed in offline.", Account);
